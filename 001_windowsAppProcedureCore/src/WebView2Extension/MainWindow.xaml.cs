@@ -2,7 +2,6 @@ using System.IO;
 using System;
 using System.Text;
 using windowsAppProcedureCore.entity;
-using static windowsAppProcedureCore.util.DataConversionUtils;
 using System.Windows;
 using windowsAppProcedureCore;
 using Microsoft.Web.WebView2.Wpf;
@@ -20,7 +19,6 @@ using Newtonsoft.Json;
 using System.Threading.Tasks;
 using System.Threading;
 using windowsAppProcedureCore.java;
-using SortOrder = windowsAppProcedureCore.entity.SortOrder;
 
 namespace WebView2Extension
 {
