@@ -72,8 +72,8 @@ namespace windowsAppProcedureCore
             isAutoStart = e.Args.Contains("--autostart", StringComparer.OrdinalIgnoreCase);
             LogUtil.Mark("App 启动 isAutoStart=" + isAutoStart);
 
-            // 已有实例在监听命名管道时，把本次命令行交给它后退出
-            if (HandToRunningInstance(string.Join(" ", e.Args)))
+            // 已有实例在监听命名管道时，把本次命令行交给它后退出；以管理员重启的新实例不交
+            if (!e.Args.Contains(GlobalUtil.RestartedArg) && HandToRunningInstance(string.Join(" ", e.Args)))
             {
                 Shutdown();
                 return;
@@ -109,6 +109,12 @@ namespace windowsAppProcedureCore
             catch (Exception ex) when (ex is TimeoutException || ex is IOException)
             {
                 return false;
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                // 管道被拒绝写入：已有实例（如以管理员运行）在运行，本次启动同样退出
+                LogUtil.w("已有实例在运行，命名管道拒绝访问：" + ex.Message);
+                return true;
             }
         }
     }

@@ -15,6 +15,9 @@ namespace windowsAppProcedureCore.util
         /// <summary>单实例命名管道：后启动的实例把命令行发到这里后退出。</summary>
         public const string PipeName = "windowsAppProcedureCore_pipe";
 
+        /// <summary>RestartAsAdministrator 启动的新实例带此参数：不把命令行交给正在退出的旧实例。</summary>
+        public const string RestartedArg = "--restarted";
+
         public static bool supportRadiusAcrylic;
 
         /// <summary>圆角亚克力需要 Windows 11（build 22000）及以上。</summary>
@@ -43,7 +46,7 @@ namespace windowsAppProcedureCore.util
             {
                 UseShellExecute = true,
                 Verb = "runas",
-                Arguments = string.Join(" ", Environment.GetCommandLineArgs()[1..])
+                Arguments = string.Join(" ", Environment.GetCommandLineArgs()[1..]) + " " + RestartedArg
             };
             try
             {
