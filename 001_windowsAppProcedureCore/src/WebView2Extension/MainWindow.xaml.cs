@@ -179,10 +179,9 @@ namespace WebView2Extension
         private static async Task<CoreWebView2Environment> CreateWebView2EnvironmentAsync()
         {
             var msWebView2EnableDraggableRegions = "--enable-features=\"msWebView2EnableDraggableRegions\"";
-            var disableWebSecurity = "--disable-web-security";//禁用同源和外域限制
             var options = new CoreWebView2EnvironmentOptions
             {
-                AdditionalBrowserArguments = msWebView2EnableDraggableRegions +" "+ disableWebSecurity,//启用拖动并且忽略跨域限制
+                AdditionalBrowserArguments = msWebView2EnableDraggableRegions,//启用拖动，同源限制保持开启
             };
             var appDataDir = App.getTargetDir();
             var browserPath = App.isLocalPackage
@@ -565,8 +564,14 @@ namespace WebView2Extension
                         else
                         {
                             e.ResultFilePath = saveFileDialog.FileName;
-                            LogUtil.i("文件下载完成：" + e.ResultFilePath);
-                            Process.Start("explorer.exe", "/select,\"" + e.ResultFilePath + "\"");
+                            var download = e.DownloadOperation;
+                            // 下载真正完成后才记录并在资源管理器中选中文件
+                            download.StateChanged += (s, args) =>
+                            {
+                                if (download.State != CoreWebView2DownloadState.Completed) return;
+                                LogUtil.i("文件下载完成：" + download.ResultFilePath);
+                                Process.Start("explorer.exe", "/select,\"" + download.ResultFilePath + "\"");
+                            };
                         }
 
                     }

@@ -288,7 +288,7 @@ namespace windowsAppProcedureCore
             DWMWCP_ROUND = 2,
             DWMWCP_ROUNDSMALL = 3
         }
-        [System.Runtime.InteropServices.DllImport("dwmapi.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, PreserveSig = false)]
+        [System.Runtime.InteropServices.DllImport("dwmapi.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
         internal static extern int DwmSetWindowAttribute(IntPtr hwnd,
         DWMWINDOWATTRIBUTE attribute,
         ref DWM_WINDOW_CORNER_PREFERENCE pvAttribute,

@@ -332,14 +332,15 @@ namespace windowsAppProcedureCore.util
 
         /// <summary>
         /// Copies every file and folder on the clipboard into destinationPath, overwriting same
-        /// names. An empty clipboard copies nothing. Copy errors are not caught and stop the
-        /// remaining items. Clipboard access needs an STA thread such as the UI thread.
+        /// names. An empty clipboard copies nothing. An item pasted onto itself or into its own
+        /// subfolder is skipped. Other copy errors are not caught and stop the remaining items.
+        /// Clipboard access needs an STA thread such as the UI thread.
         /// </summary>
         public static void PasteFilesToDestination(string destinationPath)
         {
             windowsAppProcedure.util.LogUtil.i("粘贴路径" + destinationPath);
-            // 检查目标路径是否为空或者不存在
-            if (destinationPath == null || (!Directory.Exists(destinationPath) && !File.Exists(destinationPath)))
+            // 检查目标路径是否为空或者不是已存在的文件夹
+            if (destinationPath == null || !Directory.Exists(destinationPath))
             {
                 MessageBox.Show("指定的目标路径不存在");
                 return;
@@ -355,6 +356,15 @@ namespace windowsAppProcedureCore.util
                 // 拼接目标文件或文件夹的路径
                 string itemName = Path.GetFileName(sourceItem);
                 string itemDestinationPath = Path.Combine(destinationPath, itemName);
+
+                // 粘贴到自身所在位置或自身的子文件夹时跳过：拷贝到自身会抛异常，拷贝到子文件夹会无限递归
+                string sourceFullPath = Path.GetFullPath(sourceItem).TrimEnd(Path.DirectorySeparatorChar);
+                string destinationFullPath = Path.GetFullPath(itemDestinationPath);
+                if (destinationFullPath.Equals(sourceFullPath, StringComparison.OrdinalIgnoreCase)
+                    || destinationFullPath.StartsWith(sourceFullPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
 
                 // 检查是文件还是文件夹并进行相应的拷贝操作
                 if (File.Exists(sourceItem))
