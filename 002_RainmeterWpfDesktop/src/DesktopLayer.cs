@@ -191,7 +191,7 @@ namespace RainmeterWpfDesktop
             var pos = Marshal.PtrToStructure<NativeMethods.WINDOWPOS>(lParam);
             if (forceBottom)
                 pos.flags |= NativeMethods.SWP_NOZORDER;
-            else if ((pos.flags & (NativeMethods.SWP_NOACTIVATE | NativeMethods.SWP_NOOWNERZORDER)) == 0)
+            else if ((pos.flags & NativeMethods.SWP_NOZORDER) == 0)
                 pos.hwndInsertAfter = DesktopLayerHost.GetBackmostTopWindow();
             Marshal.StructureToPtr(pos, lParam, fDeleteOld: false);
             return IntPtr.Zero;

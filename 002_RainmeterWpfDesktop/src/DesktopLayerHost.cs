@@ -315,9 +315,12 @@ namespace RainmeterWpfDesktop
             return NativeMethods.GetClassName(shell, sb, sb.Capacity) > 0 && sb.ToString() == "Progman" ? shell : IntPtr.Zero;
         }
 
+        private static bool? s_shellWindowHostsIcons;
+
         private static bool ShouldUseShellWindowAsDesktopIconsHost()
         {
-            return NativeLibrary.TryLoad("user32.dll", out var user32)
+            // Looked up once: the answer never changes, and every load adds a reference to user32.
+            return s_shellWindowHostsIcons ??= NativeLibrary.TryLoad("user32.dll", out var user32)
                 && NativeLibrary.TryGetExport(user32, "GetCurrentMonitorTopologyId", out _);
         }
 

@@ -86,6 +86,12 @@ internal static class EdgeAutoHideHost
         window.SourceInitialized -= OnSourceInitialized;
         window.Closed -= OnClosed;
 
+        // A collapsed window is moved back into view first; nothing would reveal it afterwards.
+        if (state.Collapsed && NativeMethods.GetWindowRect(state.Handle, out RECT rect))
+        {
+            MoveTo(state, GetRevealedRect(rect, GetWorkArea(state.Handle, state.Options), state.Edge));
+        }
+
         Detach(state);
         s_windows.Remove(state);
 
@@ -377,9 +383,14 @@ internal static class EdgeAutoHideHost
             }
 
             // If the monitor layout changed and this edge is no longer a border of the virtual
-            // screen, the window undocks.
+            // screen, the window undocks, and a collapsed one is moved back into view.
             if (!IsVirtualDesktopEdge(state.Handle, state.Edge))
             {
+                if (state.Collapsed)
+                {
+                    MoveTo(state, GetRevealedRect(current, GetWorkArea(state.Handle, state.Options), state.Edge));
+                }
+
                 state.Docked = false;
                 state.Collapsed = false;
                 Notify(state);

@@ -477,6 +477,8 @@ internal static class WindowSnapHost
 
     private static void OnReportTimerTick()
     {
+        // One-shot: stopped before the handlers run, so a change they make restarts the timer.
+        s_reportTimer?.Stop();
         // Copied because report handlers may enable or disable windows while the loop runs.
         SnapWindowState[] states = s_windows.ToArray();
         foreach (SnapWindowState state in states)
@@ -516,8 +518,6 @@ internal static class WindowSnapHost
                 Raise(state, KindOf(moved, resized), WindowChangeSource.Code, rect, prev, snapped: false);
             }
         }
-        // One-shot: the next pending change restarts the timer.
-        s_reportTimer?.Stop();
     }
 
     private static void Raise(SnapWindowState state, WindowChangeKind kind, WindowChangeSource source, NativeMethods.RECT now, NativeMethods.RECT before, bool snapped)
