@@ -334,14 +334,14 @@ namespace WebView2Extension
                             else
                             {
                                 var md5_fix = netWidgetResource.md5.Substring(0, 8);
-                                App.SendMessageToJavaScript("notice", MainWindow.generalNotice("notice_net_widget_attach_error", new ae<String, String, String>(netWidgetResource.tag, md5_fix, "0x001")));
+                                App.SendMessageToJavaScript("notice", MainWindow.generalNotice("notice_net_widget_attach_error", new Triple<String, String, String>(netWidgetResource.tag, md5_fix, "0x001")));
                                 LogUtil.i("网络组件本地资源映射失败" + path);
                             }
                         }
                         else
                         {
                             var md5_fix = netWidgetResource.md5.Substring(0, 8);
-                            App.SendMessageToJavaScript("notice", MainWindow.generalNotice("notice_net_widget_attach_error", new ae<String, String, String>(netWidgetResource.tag, md5_fix, "0x002")));
+                            App.SendMessageToJavaScript("notice", MainWindow.generalNotice("notice_net_widget_attach_error", new Triple<String, String, String>(netWidgetResource.tag, md5_fix, "0x002")));
                             LogUtil.i("网络组件本地资源映射失败，文件不存在" + path);
                         }
                     }
