@@ -14,35 +14,6 @@ namespace RainmeterWpfDesktop;
 /// </summary>
 internal static class WindowSnapHost
 {
-    private sealed class SnapWindowState
-    {
-        public Window Window;
-
-        public IntPtr Handle;
-
-        public HwndSource? Source;
-
-        public HwndSourceHook? Hook;
-
-        public WindowSnapOptions Options = new WindowSnapOptions();
-
-        public bool Hooked;
-
-        public bool InSizeMoveLoop;
-
-        public bool SnappedThisLoop;
-
-        public bool PendingReport;
-
-        public bool PendingUserReport;
-
-        public NativeMethods.RECT LoopStartRect;
-
-        public NativeMethods.RECT LastReportedRect;
-
-        public bool HasLastReported;
-    }
-
     /// <summary>
     /// Shared by every enabled window; other windows' rectangles here become snap targets for each
     /// other.
