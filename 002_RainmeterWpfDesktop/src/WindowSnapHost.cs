@@ -28,7 +28,7 @@ internal static class WindowSnapHost
 
     private static DispatcherTimer? s_reportTimer;
 
-    private const uint WM_WINDOWPOSCHANGED = 71u;
+    private const int WM_WINDOWPOSCHANGED = 0x0047;
 
     private const int MinSize = 1;
 
@@ -171,14 +171,14 @@ internal static class WindowSnapHost
         {
         // Start of a user drag or resize: remember where it began so release-time snapping can
         // tell a move from a resize.
-        case 561:
+        case NativeMethods.WM_ENTERSIZEMOVE:
             state.InSizeMoveLoop = true;
             state.SnappedThisLoop = false;
             NativeMethods.GetWindowRect(state.Handle, out state.LoopStartRect);
             break;
         // Changes the proposed position in place before the window moves, so snapping happens live
         // while dragging.
-        case 70:
+        case NativeMethods.WM_WINDOWPOSCHANGING:
             if (state.InSizeMoveLoop && !state.Options.SnapOnRelease)
             {
                 ApplySnap(state, lParam);
@@ -186,7 +186,7 @@ internal static class WindowSnapHost
             break;
         // End of the user drag or resize; it is always reported as a user change even if snapping
         // is off.
-        case 562:
+        case NativeMethods.WM_EXITSIZEMOVE:
             state.InSizeMoveLoop = false;
             if (state.Options.SnapOnRelease)
             {
@@ -198,7 +198,7 @@ internal static class WindowSnapHost
             break;
         // Changes made while dragging are skipped here because the loop-end case already queues
         // one user report.
-        case 71:
+        case WM_WINDOWPOSCHANGED:
             if (!state.InSizeMoveLoop)
             {
                 state.PendingReport = true;
@@ -213,7 +213,8 @@ internal static class WindowSnapHost
     {
         NativeMethods.WINDOWPOS pos = Marshal.PtrToStructure<NativeMethods.WINDOWPOS>(lParam);
         // Both no-move and no-size flags set means nothing positional to adjust.
-        if ((pos.flags & 3u) == 3u || !NativeMethods.GetWindowRect(state.Handle, out var rect))
+        if ((pos.flags & (NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOMOVE)) == (NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOMOVE)
+            || !NativeMethods.GetWindowRect(state.Handle, out var rect))
         {
             return;
         }
@@ -343,7 +344,7 @@ internal static class WindowSnapHost
             {
                 // Flags keep the current size and z-order and do not activate the window; only the
                 // position changes.
-                NativeMethods.SetWindowPos(state.Handle, IntPtr.Zero, rect.Left + offsetX, rect.Top + offsetY, 0, 0, 21u);
+                NativeMethods.SetWindowPos(state.Handle, IntPtr.Zero, rect.Left + offsetX, rect.Top + offsetY, 0, 0, NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
                 state.SnappedThisLoop = true;
             }
         }
@@ -357,7 +358,7 @@ internal static class WindowSnapHost
         {
             // Uses the work area of the nearest monitor, so the taskbar edge counts as the screen
             // edge.
-            IntPtr monitor = NativeMethods.MonitorFromWindow(state.Handle, 2u);
+            IntPtr monitor = NativeMethods.MonitorFromWindow(state.Handle, NativeMethods.MONITOR_DEFAULTTONEAREST);
             NativeMethods.MONITORINFO monitorInfo = new NativeMethods.MONITORINFO
             {
                 cbSize = Marshal.SizeOf<NativeMethods.MONITORINFO>()
