@@ -38,7 +38,7 @@ internal static class WindowSnapHost
     {
         // Enabling twice keeps one entry; passing null options keeps whatever options were set
         // before.
-        SnapWindowState snapWindowState = Find(window);
+        SnapWindowState? snapWindowState = Find(window);
         if (snapWindowState == null)
         {
             snapWindowState = new SnapWindowState
@@ -68,7 +68,7 @@ internal static class WindowSnapHost
 
     public static void Disable(Window window)
     {
-        SnapWindowState snapWindowState = Find(window);
+        SnapWindowState? snapWindowState = Find(window);
         if (snapWindowState != null)
         {
             window.SourceInitialized -= OnSourceInitialized;
@@ -87,7 +87,7 @@ internal static class WindowSnapHost
 
     public static bool IsEnabled(Window window)
     {
-        SnapWindowState snapWindowState = Find(window);
+        SnapWindowState? snapWindowState = Find(window);
         if (snapWindowState != null)
         {
             // Enabled means a handle is attached, not just that the window is registered.
@@ -103,12 +103,12 @@ internal static class WindowSnapHost
 
     private static void OnSourceInitialized(object? sender, EventArgs e)
     {
-        Window window = sender as Window;
+        Window? window = sender as Window;
         if (window == null)
         {
             return;
         }
-        SnapWindowState snapWindowState = Find(window);
+        SnapWindowState? snapWindowState = Find(window);
         IntPtr hwnd = new WindowInteropHelper(window).Handle;
         if (snapWindowState != null && hwnd != IntPtr.Zero && snapWindowState.Handle == IntPtr.Zero)
         {
@@ -118,10 +118,10 @@ internal static class WindowSnapHost
 
     private static void OnClosed(object? sender, EventArgs e)
     {
-        Window window = sender as Window;
+        Window? window = sender as Window;
         if (window != null)
         {
-            SnapWindowState snapWindowState = Find(window);
+            SnapWindowState? snapWindowState = Find(window);
             if (snapWindowState != null)
             {
                 Detach(snapWindowState);
@@ -227,9 +227,7 @@ internal static class WindowSnapHost
         }
         // Distance is at least 1 so a zero or negative option still snaps on exact alignment.
         int distance = Math.Max(MinSize, state.Options.SnapDistance);
-        (List<int> vertical, List<int> horizontal) targets = CollectTargetLines(state);
-        List<int> vertical = targets.vertical;
-        List<int> horizontal = targets.horizontal;
+        var (vertical, horizontal) = CollectTargetLines(state);
         bool snapped = false;
         if (resizing)
         {
@@ -237,7 +235,7 @@ internal static class WindowSnapHost
             // edge is snapped and the opposite edge stays put.
             if (pos.x != rect.Left)
             {
-                int leftOffset = BestOffset(new int[1] { pos.x }, vertical, distance);
+                int leftOffset = BestOffset(new[] { pos.x }, vertical, distance);
                 if (leftOffset != 0)
                 {
                     pos.x += leftOffset;
@@ -249,7 +247,7 @@ internal static class WindowSnapHost
             }
             if (pos.x + pos.cx != rect.Right)
             {
-                int rightOffset = BestOffset(new int[1] { pos.x + pos.cx }, vertical, distance);
+                int rightOffset = BestOffset(new[] { pos.x + pos.cx }, vertical, distance);
                 if (rightOffset != 0)
                 {
                     pos.cx += rightOffset;
@@ -258,7 +256,7 @@ internal static class WindowSnapHost
             }
             if (pos.y != rect.Top)
             {
-                int topOffset = BestOffset(new int[1] { pos.y }, horizontal, distance);
+                int topOffset = BestOffset(new[] { pos.y }, horizontal, distance);
                 if (topOffset != 0)
                 {
                     pos.y += topOffset;
@@ -268,7 +266,7 @@ internal static class WindowSnapHost
             }
             if (pos.y + pos.cy != rect.Bottom)
             {
-                int bottomOffset = BestOffset(new int[1] { pos.y + pos.cy }, horizontal, distance);
+                int bottomOffset = BestOffset(new[] { pos.y + pos.cy }, horizontal, distance);
                 if (bottomOffset != 0)
                 {
                     pos.cy += bottomOffset;
@@ -290,7 +288,7 @@ internal static class WindowSnapHost
         {
             // A move snaps whichever of the left edge, right edge or centre lies closest to a
             // line; e.g. x 100, width 50 gives candidates 100, 150 and 125.
-            int offsetX = BestOffset(new int[3]
+            int offsetX = BestOffset(new[]
             {
                 pos.x,
                 pos.x + pos.cx,
@@ -301,7 +299,7 @@ internal static class WindowSnapHost
                 pos.x += offsetX;
                 snapped = true;
             }
-            int offsetY = BestOffset(new int[3]
+            int offsetY = BestOffset(new[]
             {
                 pos.y,
                 pos.y + pos.cy,
@@ -335,11 +333,9 @@ internal static class WindowSnapHost
         if ((moved || resized) && (!moved || state.Options.SnapWhileMoving) && (!resized || state.Options.SnapWhileResizing))
         {
             int distance = Math.Max(MinSize, state.Options.SnapDistance);
-            (List<int> vertical, List<int> horizontal) targets = CollectTargetLines(state);
-            List<int> vertical = targets.vertical;
-            List<int> horizontal = targets.horizontal;
-            int offsetX = BestOffset(new int[3] { rect.Left, rect.Right, rect.Left + rect.Width / 2 }, vertical, distance);
-            int offsetY = BestOffset(new int[3] { rect.Top, rect.Bottom, rect.Top + rect.Height / 2 }, horizontal, distance);
+            var (vertical, horizontal) = CollectTargetLines(state);
+            int offsetX = BestOffset(new[] { rect.Left, rect.Right, rect.Left + rect.Width / 2 }, vertical, distance);
+            int offsetY = BestOffset(new[] { rect.Top, rect.Bottom, rect.Top + rect.Height / 2 }, horizontal, distance);
             if (offsetX != 0 || offsetY != 0)
             {
                 // Flags keep the current size and z-order and do not activate the window; only the
