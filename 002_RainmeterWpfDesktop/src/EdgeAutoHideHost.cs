@@ -226,9 +226,6 @@ internal static class EdgeAutoHideHost
                     if (Math.Abs(current.Left - restoreLeft) > 30
                         || Math.Abs(current.Top - restoreTop) > 30)
                     {
-                        const uint swpNoSize = 0x0001;
-                        const uint swpNoZOrder = 0x0004;
-                        const uint swpNoActivate = 0x0010;
                         NativeMethods.SetWindowPos(
                             state.Handle,
                             IntPtr.Zero,
@@ -236,7 +233,7 @@ internal static class EdgeAutoHideHost
                             restoreTop,
                             0,
                             0,
-                            swpNoSize | swpNoZOrder | swpNoActivate);
+                            NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
                     }
                 }
 
