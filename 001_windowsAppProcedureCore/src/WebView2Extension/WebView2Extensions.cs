@@ -624,9 +624,7 @@ namespace WebView2Extension
 
                     await webview.EnsureCoreWebView2Async(webView2Environment);
                     LogUtil.i($"CoreWebView2 就绪 累计={LogUtil.ElapsedMs}ms");
-                    var virtualParent =  System.IO.Path.Combine (appDataDir, "virtualDir");
-                    var virtualDir =
-                        System.IO.Path.Combine(appDataDir, "virtualDir");
+                    var virtualDir = System.IO.Path.Combine(appDataDir, "virtualDir");
                         
                     if (!Directory.Exists(virtualDir))
                     {
@@ -639,7 +637,7 @@ namespace WebView2Extension
                     {
                         callback?.Invoke(success, msg);
                     });
-                    webview.CoreWebView2.SetVirtualHostNameToFolderMapping("virtual", virtualParent ?? "",
+                    webview.CoreWebView2.SetVirtualHostNameToFolderMapping("virtual", virtualDir,
                         CoreWebView2HostResourceAccessKind.Allow);
                     
                     //使127.0.0.1可访问
@@ -647,7 +645,7 @@ namespace WebView2Extension
                     if (App.is_127_0_0_1)
                     {
                         var localPath = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "assets");
-                        webview.CoreWebView2.SetVirtualHostNameToFolderMapping("127.0.0.1", localPath ?? "",
+                        webview.CoreWebView2.SetVirtualHostNameToFolderMapping("127.0.0.1", localPath,
                             CoreWebView2HostResourceAccessKind.Allow);
                     }
 
