@@ -356,16 +356,16 @@ namespace WebView2Extension
                 {
                     if (url.Contains("/static/md_res/"))
                     {
-                        bool flag = false;
+                        bool isWhiteListed = false;
                         foreach (var fileName in whiteList)
                         {
                             if (e.Request.Uri.EndsWith(fileName))
                             {
-                                flag = true;
+                                isWhiteListed = true;
                                 break;
                             }
                         }
-                        if (!flag)
+                        if (!isWhiteListed)
                         {
                             LogUtil.i("禁止的" + url);
                             e.Response = webview.CoreWebView2.Environment.CreateWebResourceResponse(null, 403, "Forbidden", "Content-Type: text/plain");
@@ -709,9 +709,9 @@ namespace WebView2Extension
                             //执行跳转前的操作
                             var iframeSrc = e.Uri;
                             LogUtil.d("当前iframe加载的地址" + iframeSrc);
-                            NetWidgetEntity? ip;
-                            App.iframeIpWidgetEntityMap.TryGetValue(iframeSrc, out ip);
-                            if (!iframeSrc.Equals("about:srcdoc") && !iframeSrc.Equals("about:blank") && ip == null)
+                            NetWidgetEntity? iframeWidgetEntity;
+                            App.iframeIpWidgetEntityMap.TryGetValue(iframeSrc, out iframeWidgetEntity);
+                            if (!iframeSrc.Equals("about:srcdoc") && !iframeSrc.Equals("about:blank") && iframeWidgetEntity == null)
                             {
                                 e.Cancel = true;
 
@@ -731,8 +731,8 @@ namespace WebView2Extension
                             {
                                 //有组件
                                 LogUtil.i(frameName + "注册接口");
-                                String[]? url__ = { "*" };
-                                args.Frame.AddHostObjectToScript("myApi", ob, url__);
+                                String[]? allowedOrigins = { "*" };
+                                args.Frame.AddHostObjectToScript("myApi", ob, allowedOrigins);
                             }
                             else
                             {
