@@ -54,7 +54,7 @@ namespace BlurredLoginUIWindow.Class
             var accent = new AccentPolicy
             {
                 AccentState = _accentState,
-                GradientColor = (uint)(Math.Min(_blurOpacity, 100u) * 255 / 100) << 24
+                GradientColor = (Math.Min(_blurOpacity, 100u) * 255 / 100) << 24
             };
             var accentSize = Marshal.SizeOf(accent);
             var accentPtr = Marshal.AllocHGlobal(accentSize);
